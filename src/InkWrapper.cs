@@ -77,8 +77,7 @@ public class InkWrapper : MonoBehaviour
     public bool MakeChoice(int iChoice)
     {
         bool bValidIdx = false;
-        // Only the upper bound is tested, so a negative index still reaches ChooseChoiceIndex.
-        if (iChoice < story.currentChoices.Count )
+        if (iChoice >= 0 && iChoice < story.currentChoices.Count )
         {
             story.ChooseChoiceIndex(iChoice);
             bValidIdx = true;
