@@ -1326,6 +1326,8 @@ public class MainScript : MonoBehaviour {
         {
             clrFade = Color.black;
         }
+        clrFade.a = 0;
+        imgFadeCover.color = clrFade;
         StartCoroutine(DoFade(imgFadeCover));
         yield return null;
 
@@ -1666,6 +1668,8 @@ public class MainScript : MonoBehaviour {
 
                 txtTime.text = data.sTime;
                 txtDate.text = data.sDate;
+                sCurrentTime = sNextTime = data.sTime;
+                sCurrentDate = sNextDate = data.sDate;
 
                 sCurrentSetting = data.sSetting;
                 sCurrentColor = data.sColor;
