@@ -29,11 +29,7 @@ public class Host
         string sCommand;
         while ((sCommand = Console.ReadLine()) != null && sCommand.Trim() != "quit")
         {
-            if (!Command(sCommand.Trim()))
-            {
-                Console.WriteLine("Commands: Enter (a key), click, 1 to 3, log, close, save, continue, quit");
-            }
-            Console.Write(Describe());
+            Console.Write(Command(sCommand.Trim()) ? Describe() : "Commands: Enter (a key), click, 1 to 3, log, close, save, continue, quit\n");
         }
     }
 

@@ -240,10 +240,10 @@ namespace UnityEngine
     /// </summary>
     public static class Player
     {
-        public const float fFrameTime = 1f / 60f;
+        private const float fFrameTime = 1f / 60f;
 
         public static Action actBuildScene;
-        public static float fTime;
+        private static float fTime;
 
         internal static List<MonoBehaviour> mblistScene = new List<MonoBehaviour>();
         private static List<KeyValuePair<IEnumerator, float>> kvlistRoutines = new List<KeyValuePair<IEnumerator, float>>();
