@@ -183,6 +183,12 @@ public class MainScript : MonoBehaviour {
 
         FlipDream();
 
+        // Until the first choice, the state to save is the opening: the dream, with the scene's
+        // clock and calendar.
+        sCurrentSetting = sNextSetting = "Dream";
+        sCurrentTime = sNextTime = txtTime.text;
+        sCurrentDate = sNextDate = txtDate.text;
+
         goLogButtonDream.SetActive(false);
 
         CheckLoad();
@@ -1672,7 +1678,7 @@ public class MainScript : MonoBehaviour {
                 sCurrentDate = sNextDate = data.sDate;
 
                 sCurrentSetting = data.sSetting;
-                sCurrentColor = data.sColor;
+                sCurrentColor = sNextColor = data.sColor;
 
                 ilChoices = new List<int>(data.iaChoices);
 

@@ -295,7 +295,19 @@ public class GameTests : IDisposable
     }
 
     [Fact]
-    public void SaveAfterContinueKeepsTheTimeAndDate()
+    public void ContinueFromASaveBeforeAnyChoicePlaysTheOpening()
+    {
+        Host.Start(string.Empty);
+        Run("", "save");
+        Host.Start(string.Empty);
+        Run("continue");
+        Assert.Equal("A voice hums somewhere far away.", Get<Text>("txtDream").text);
+        Run("");
+        Assert.Equal("7:30 am", Get<Text>("txtTime").text);
+    }
+
+    [Fact]
+    public void SaveAfterContinueKeepsTheTimeDateAndTint()
     {
         Play("1", "", "", "", "", "2", "save");
         Host.Start(string.Empty);
@@ -303,6 +315,12 @@ public class GameTests : IDisposable
         SaveData data = ReadSave();
         Assert.Equal("7:15 am", data.sTime);
         Assert.Equal("Tue, Jan 10th", data.sDate);
+
+        // The tint from before the reload is still the one saved at the next choice.
+        Run("", "", "1", "save");
+        data = ReadSave();
+        Assert.Equal("Pink", data.sColor);
+        Assert.Equal("12:30 pm", data.sTime);
     }
 
     [Fact]
