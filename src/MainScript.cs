@@ -1166,8 +1166,6 @@ public class MainScript : MonoBehaviour {
     {
         imgFadeCover.gameObject.SetActive(true);
 
-        bool bDreamButtons = true;
-
         NextLine();
         yield return null;
 
@@ -1182,10 +1180,7 @@ public class MainScript : MonoBehaviour {
         goTitle.SetActive(false);
         goTitleButtons.SetActive(false);
 
-        if (bDreamButtons)
-        {
-            goLogButtonDream.SetActive(true);
-        }
+        goLogButtonDream.SetActive(true);
 
         StartCoroutine(DoFade(imgFadeCover, false));
         yield return null;

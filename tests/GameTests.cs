@@ -1,4 +1,4 @@
-// The jobs played through the example's own scene, as typed into it, and the rules they rest on.
+// What a player does, played through the example's own scene, as typed into it, and the rules they rest on.
 using System;
 using System.Collections;
 using System.Collections.Generic;
